@@ -163,6 +163,25 @@ namespace JalveVo.Tests
             Assert.Equal(0, global::Setup.Program.Main(new[] { typeof(pelneTor.tfInstaller).Assembly.Location }.Concat(parameters).ToArray()));
         }
 
+        /// <summary>
+        /// Sets the add-in up against the given server (or none listening) and starts Outlook's
+        /// window as the Outlook stand-in does.
+        /// </summary>
+        protected static OutlookHost.OutlookWindow StartOutlook(string serverUrl = "http://127.0.0.1:9", params string[] parameters)
+        {
+            Install(new[] { "/serverurl=" + serverUrl }.Concat(parameters).ToArray());
+            return Ui.Invoke(() =>
+            {
+                var window = OutlookHost.Program.Start();
+                window.Show();
+                return window;
+            });
+        }
+
+        protected static Button RibbonButton(Form window, string id) => Ui.Find<Button>(window, id);
+
+        protected static string Log() => File.Exists(Globals.ThisAddIn.logger.logfile) ? File.ReadAllText(Globals.ThisAddIn.logger.logfile) : "";
+
         protected static object Machine(string name) => Registry.GetValue("HKEY_LOCAL_MACHINE\\" + MachineKey, name, null);
 
         public virtual void Dispose()
