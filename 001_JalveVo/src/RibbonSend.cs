@@ -57,13 +57,6 @@ namespace JalveVo {
                 _fileprogressform.Close();
             }
 
-            var client = await getClient(host);
-            if (client == null)
-            {
-                Globals.ThisAddIn.logger.writelog("Secure send stopped: not signed in.", logger.loglevel.error);
-                return false;
-            }
-
             var content = new MultipartFormDataContent(boundary)
             {
                 { channelName, "\"name\"" },
@@ -76,16 +69,20 @@ namespace JalveVo {
                 content.Add(new StringContent(link), "\"links\"");
             }
 
-            HttpResponseMessage result;
-            string resultContent;
+            // A server that cannot be reached or a sign-in that fails is a refused send too.
+            HttpResponseMessage result = null;
+            string resultContent = "not signed in";
             try
             {
-                result = await client.PostAsync(new Uri(host, "/outlook/send/"), content);
-                resultContent = await result.Content.ReadAsStringAsync();
+                var client = await getClient(host);
+                if (client != null)
+                {
+                    result = await client.PostAsync(new Uri(host, "/outlook/send/"), content);
+                    resultContent = await result.Content.ReadAsStringAsync();
+                }
             }
             catch (System.Exception e)
             {
-                result = null;
                 resultContent = e.GetBaseException().Message;
             }
             if (result == null || !result.IsSuccessStatusCode)

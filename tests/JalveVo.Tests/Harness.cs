@@ -113,10 +113,10 @@ namespace JalveVo.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            string first = process.StandardOutput.ReadLine();
-            Url = first.Substring(first.IndexOf("http")).TrimEnd('/');
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Events) Events.Add(e.Data); };
             process.BeginOutputReadLine();
+            Ui.WaitUntil(() => { lock (Events) return Events.Count > 0; }, "the server to start");
+            Url = Events[0].Substring(Events[0].IndexOf("http")).TrimEnd('/');
         }
 
         public void Dispose()
