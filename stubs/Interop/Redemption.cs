@@ -90,7 +90,7 @@ namespace Redemption
         public string To { get; set; } = "";
         public string SenderEmailAddress { get; set; } = "";
         public bool Sent { get; set; }
-        public RDOAttachments Attachments { get; } = new RDOAttachments();
+        public Attachments Attachments { get; } = new Attachments(() => { });
 
         /// <summary>
         /// Files the message in its folder (once) and prints it.
@@ -102,46 +102,6 @@ namespace Redemption
                 store.File(this, folder);
             }
             Console.WriteLine(folder + ": From=" + SenderEmailAddress + " To=" + To + " Subject=" + Subject + " attachments=" + Attachments.Count);
-        }
-    }
-
-    public class RDOAttachments : IEnumerable
-    {
-        private readonly List<RDOAttachment> items = new List<RDOAttachment>();
-
-        public int Count => items.Count;
-
-        /// <summary>
-        /// Attaches a copy of the file at the given path.
-        /// </summary>
-        public RDOAttachment Add(string path)
-        {
-            RDOAttachment attachment = new RDOAttachment(Path.GetFileName(path), File.ReadAllBytes(path));
-            items.Add(attachment);
-            return attachment;
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return items.GetEnumerator();
-        }
-    }
-
-    public class RDOAttachment
-    {
-        private readonly byte[] data;
-
-        internal RDOAttachment(string fileName, byte[] data)
-        {
-            FileName = fileName;
-            this.data = data;
-        }
-
-        public string FileName { get; }
-
-        public void SaveAsFile(string path)
-        {
-            File.WriteAllBytes(path, data);
         }
     }
 

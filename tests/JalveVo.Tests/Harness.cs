@@ -55,7 +55,7 @@ namespace JalveVo.Tests
             {
                 if (watch.ElapsedMilliseconds > timeoutMs)
                 {
-                    throw new TimeoutException("Timed out waiting for " + what);
+                    throw new TimeoutException("Timed out waiting for " + what + "; open: " + string.Join(", ", OpenForms().Select(f => f.GetType().Name + " '" + f.Text + "'"))));
                 }
                 Thread.Sleep(100);
             }
