@@ -115,8 +115,8 @@ namespace JalveVo.Tests
             });
             string first = process.StandardOutput.ReadLine();
             Url = first.Substring(first.IndexOf("http")).TrimEnd('/');
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Events) Events.Add(e.Data); };
-            process.BeginOutputReadLine();
+            // Mono refuses BeginOutputReadLine once the stream was read directly.
+            new Thread(() => { string line; while ((line = process.StandardOutput.ReadLine()) != null) lock (Events) Events.Add(line); }) { IsBackground = true }.Start();
         }
 
         public void Dispose()
