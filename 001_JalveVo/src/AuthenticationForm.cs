@@ -121,7 +121,16 @@ namespace JalveVo
                 return;
             }
 
-            bool auth_success = await authenticate(username, password, serverurl);
+            bool auth_success = false;
+            try
+            {
+                auth_success = await authenticate(username, password, serverurl);
+            }
+            catch (Exception ex)
+            {
+                // An unreachable server or a URL that is not absolute fails like a wrong password.
+                Globals.ThisAddIn.logger.writelog("Login error: " + ex.Message, logger.loglevel.error);
+            }
 
             if (auth_success)
             {
@@ -168,7 +177,8 @@ namespace JalveVo
             var auth_value = Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(String.Concat(username, ":", password)));
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", auth_value);
 
-            // Throws if the stored URL is not absolute; the form only checks that it is non-empty.
+            // Throws if the stored URL is not absolute; the form only checks that it is non-empty
+            // and counts the exception as a failed login.
             var serverUrl = new Uri(TFSettings.serverUrl);
 
             var response = await client.GetAsync(new Uri(serverUrl, "/outlook/checkauth/")).ConfigureAwait(continueOnCapturedContext: false);
