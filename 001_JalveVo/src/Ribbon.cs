@@ -677,7 +677,7 @@ namespace JalveVo {
 
                         // Get the filename
                         var path = fn;
-                        var name = path.Split('\\').Last();
+                        var name = Path.GetFileName(path);
                         var nameEncoded = System.Web.HttpUtility.UrlEncode(name, Encoding.UTF8);
 
                         // Add the HTTP file
@@ -782,7 +782,7 @@ namespace JalveVo {
                 // a locked file.
                 using (var fs = new FileStream(fn, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    var name = fn.Split('\\').Last();
+                    var name = Path.GetFileName(fn);
                     string session_id = Guid.NewGuid().ToString();
                     int chunk_num = 1;
 
