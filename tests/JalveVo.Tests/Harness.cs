@@ -94,6 +94,16 @@ namespace JalveVo.Tests
             return text;
         }
 
+        /// <summary>
+        /// Picks files in Mono's open-file dialog: types their quoted paths into its file-name box and clicks Open.
+        /// </summary>
+        public static void OpenFiles(params string[] paths)
+        {
+            Form dialog = WaitForm("Open");
+            Invoke(() => AllControls(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = "\"" + string.Join("\" \"", paths) + "\"");
+            Click(dialog, "Open");
+        }
+
         public static IEnumerable<Control> AllControls(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
     }
 
@@ -113,10 +123,11 @@ namespace JalveVo.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            string first = process.StandardOutput.ReadLine();
-            Url = first.Substring(first.IndexOf("http")).TrimEnd('/');
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Events) Events.Add(e.Data); };
+            // Mono allows no synchronous read before the asynchronous one: the first line comes through it too.
+            var first = new System.Threading.Tasks.TaskCompletionSource<string>();
+            process.OutputDataReceived += (s, e) => { lock (Events) Events.Add(e.Data ?? ""); first.TrySetResult(e.Data ?? ""); };
             process.BeginOutputReadLine();
+            Url = first.Task.Result.Substring(first.Task.Result.IndexOf("http")).TrimEnd('/');
         }
 
         public void Dispose()
