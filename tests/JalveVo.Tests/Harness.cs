@@ -94,6 +94,16 @@ namespace JalveVo.Tests
             return text;
         }
 
+        /// <summary>
+        /// Picks files in Mono's open-file dialog: types their quoted paths into its file-name box and clicks Open.
+        /// </summary>
+        public static void OpenFiles(params string[] paths)
+        {
+            Form dialog = WaitForm("Open");
+            Invoke(() => AllControls(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = "\"" + string.Join("\" \"", paths) + "\"");
+            Click(dialog, "Open");
+        }
+
         public static IEnumerable<Control> AllControls(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
     }
 
