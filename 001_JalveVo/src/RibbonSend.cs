@@ -71,15 +71,18 @@ namespace JalveVo {
 
             // A server that cannot be reached or a sign-in that fails is a refused send too.
             HttpResponseMessage result = null;
-            string resultContent = "not signed in";
+            string resultContent;
             try
             {
                 var client = await getClient(host);
-                if (client != null)
+                if (client == null)
                 {
-                    result = await client.PostAsync(new Uri(host, "/outlook/send/"), content);
-                    resultContent = await result.Content.ReadAsStringAsync();
+                    // getClient has told the user why the sign-in failed.
+                    Globals.ThisAddIn.logger.writelog("Secure send stopped: not signed in.", logger.loglevel.error);
+                    return false;
                 }
+                result = await client.PostAsync(new Uri(host, "/outlook/send/"), content);
+                resultContent = await result.Content.ReadAsStringAsync();
             }
             catch (System.Exception e)
             {

@@ -55,7 +55,7 @@ namespace JalveVo.Tests
             {
                 if (watch.ElapsedMilliseconds > timeoutMs)
                 {
-                    throw new TimeoutException("Timed out waiting for " + what + "; open: " + string.Join(", ", OpenForms().Select(f => f.GetType().Name + " '" + f.Text + "'"))));
+                    throw new TimeoutException("Timed out waiting for " + what + "; open: " + string.Join(", ", OpenForms().Select(f => f.GetType().Name + " '" + f.Text + "'")));
                 }
                 Thread.Sleep(100);
             }
@@ -161,8 +161,27 @@ namespace JalveVo.Tests
 
         protected TestBase()
         {
-            Registry.CurrentUser.DeleteSubKeyTree(UserKey, false);
-            Registry.LocalMachine.DeleteSubKeyTree(MachineKey, false);
+            Clear(Registry.CurrentUser, UserKey);
+            Clear(Registry.LocalMachine, MachineKey);
+        }
+
+        /// <summary>
+        /// Mono writes a key's file when it flushes it, which can race a delete of its folder.
+        /// </summary>
+        private static void Clear(RegistryKey root, string key)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    root.DeleteSubKeyTree(key, false);
+                    return;
+                }
+                catch (IOException) when (attempt < 5)
+                {
+                    Thread.Sleep(200);
+                }
+            }
         }
 
         /// <summary>
