@@ -90,7 +90,8 @@ namespace JalveVo.Tests
             Form box = WaitForm("MessageBoxForm", timeoutMs);
             string text = Invoke(() => (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
             Click(box, button);
-            WaitUntil(() => !box.Visible, "message box to close");
+            // Not modal any more once Show has returned, so the next action cannot land inside its loop.
+            WaitUntil(() => !box.Visible && !box.Modal, "message box to close");
             return text;
         }
 
