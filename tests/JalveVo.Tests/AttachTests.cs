@@ -14,16 +14,7 @@ namespace JalveVo.Tests
     public class AttachTests : TestBase
     {
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-        private ServerProcess server;
         private OutlookHost.OutlookWindow window;
-
-        private void Start(string serverArgs, params string[] parameters)
-        {
-            server = new ServerProcess("--user a@b.example:pw " + serverArgs);
-            window = StartOutlook(server.Url, parameters);
-            TFSettings.userid = "a@b.example";
-            Globals.ThisAddIn.ProtectConfiguration("pw");
-        }
 
         private string NewFile(string name, int size)
         {
@@ -55,7 +46,7 @@ namespace JalveVo.Tests
         [Fact]
         public void DirectUploadAttachesLinksToTheSameBytes()
         {
-            Start("--direct");
+            window = StartSignedIn("--direct");
             string[] files = { NewFile("report.bin", 3000), NewFile("notes.txt", 10) };
 
             Attach("btnAttach2", files);
@@ -71,7 +62,7 @@ namespace JalveVo.Tests
         [Fact]
         public void RemoteUploadSendsAFileLargerThanOneChunkAsNumberedParts()
         {
-            Start("--chunk-size 1000");
+            window = StartSignedIn("--chunk-size 1000");
             TFSettings.hideUploadedMessage = true;
             string[] files = { NewFile("one.bin", 500), NewFile("two.bin", 2000), NewFile("odd.bin", 2500) };
 
@@ -90,7 +81,7 @@ namespace JalveVo.Tests
         [Fact]
         public void FilesTheServerRefusesOrThatAreLockedAreNamedAndGetNoLink()
         {
-            Start("--chunk-size 1000 --max-file-size 2000");
+            window = StartSignedIn("--chunk-size 1000 --max-file-size 2000");
             string ok = NewFile("ok.bin", 500), big = NewFile("big.bin", 3000), locked = NewFile("locked.bin", 100);
 
             using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
@@ -106,7 +97,7 @@ namespace JalveVo.Tests
         [Fact]
         public void CancelStopsTheUploadOfTheFileBeingSent()
         {
-            Start("--chunk-size 1000");
+            window = StartSignedIn("--chunk-size 1000");
             string first = NewFile("first.bin", 100), second = NewFile("second.bin", 3000000);
 
             Attach("btnAttach", first, second);
@@ -123,7 +114,7 @@ namespace JalveVo.Tests
         [Fact]
         public void MetadataAssistantsFindingsAreListedAndCancelDontCleanOrCleanDecideWhatGoesUp()
         {
-            Start("", "/invokema5=True", "/ma5binpath=" + typeof(MetadataAssistant.Program).Assembly.Location);
+            window = StartSignedIn("", "/invokema5=True", "/ma5binpath=" + typeof(MetadataAssistant.Program).Assembly.Location);
             TFSettings.hideUploadedMessage = true;
             string docx = Path.Combine(dir, "report.docx"), txt = NewFile("notes.txt", 10);
             using (var zip = ZipFile.Open(docx, ZipArchiveMode.Create))
@@ -150,7 +141,6 @@ namespace JalveVo.Tests
         public override void Dispose()
         {
             base.Dispose();
-            server?.Dispose();
             Directory.Delete(dir, true);
         }
     }

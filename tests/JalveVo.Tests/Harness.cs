@@ -111,7 +111,7 @@ namespace JalveVo.Tests
     /// <summary>
     /// The add-in's server stand-in, run as its own process on a free loopback port.
     /// </summary>
-    sealed class ServerProcess : IDisposable
+    public sealed class ServerProcess : IDisposable
     {
         private readonly Process process;
         public readonly List<string> Events = new List<string>();
@@ -208,6 +208,20 @@ namespace JalveVo.Tests
             });
         }
 
+        protected ServerProcess server;
+
+        /// <summary>
+        /// Starts the server stand-in with one user and Outlook with that user's credentials saved.
+        /// </summary>
+        protected OutlookHost.OutlookWindow StartSignedIn(string serverOptions, params string[] parameters)
+        {
+            server = new ServerProcess("--user a@b.example:pw " + serverOptions);
+            var window = StartOutlook(server.Url, parameters);
+            TFSettings.userid = "a@b.example";
+            Globals.ThisAddIn.ProtectConfiguration("pw");
+            return window;
+        }
+
         protected static Button RibbonButton(Form window, string id) => Ui.Find<Button>(window, id);
 
         protected static string Log() => File.Exists(Globals.ThisAddIn.logger.logfile) ? File.ReadAllText(Globals.ThisAddIn.logger.logfile) : "";
@@ -216,6 +230,7 @@ namespace JalveVo.Tests
 
         public virtual void Dispose()
         {
+            server?.Dispose();
             Ui.Invoke(() =>
             {
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())

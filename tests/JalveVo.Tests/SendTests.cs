@@ -11,23 +11,6 @@ namespace JalveVo.Tests
 {
     public class SendTests : TestBase
     {
-        private ServerProcess server;
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            server.Dispose();
-        }
-
-        private OutlookHost.OutlookWindow Start(string serverOptions = "", params string[] parameters)
-        {
-            server = new ServerProcess("--user a@b.example:pw " + serverOptions);
-            var window = StartOutlook(server.Url, parameters);
-            TFSettings.userid = "a@b.example";
-            Globals.ThisAddIn.ProtectConfiguration("pw");
-            return window;
-        }
-
         private static MailItem Compose(OutlookHost.OutlookWindow window, string to, string subject, params string[] files)
         {
             Ui.Type(window, "toBox", to);
@@ -55,7 +38,7 @@ namespace JalveVo.Tests
         [Fact]
         public void SendsTheMailAsAChannelAfterTheAddressIsCorrected()
         {
-            var window = Start();
+            var window = StartSignedIn("");
             var mail = Compose(window, "bob@x.example; carol", "Quarterly", TempFile("report.txt", "figures"));
 
             Ui.Post(() => RibbonButton(window, "splitButton1__btn").PerformClick());
@@ -81,7 +64,7 @@ namespace JalveVo.Tests
         [Fact]
         public void CancelledOrRefusedSendsLeaveTheDraft()
         {
-            var window = Start();
+            var window = StartSignedIn("");
             var mail = Compose(window, "carol", "Quarterly");
 
             Ui.Post(() => RibbonButton(window, "splitButton3__btn").PerformClick());
@@ -113,7 +96,7 @@ namespace JalveVo.Tests
         public void RemovedAddressLinkFilesAndTheSendOptions()
         {
             // The server's answer to the sign-in check decides whether attachments are kept.
-            var window = Start("--save-attachments false", "/invokeoutlooksend=True", "/outlooksendto=archive@x.example");
+            var window = StartSignedIn("--save-attachments false", "/invokeoutlooksend=True", "/outlooksendto=archive@x.example");
             TFSettings.hideSentMessage = true;
             TFSettings.ccMe = true;
             var client = new WebClient { Credentials = new NetworkCredential("a@b.example", "pw") };
@@ -137,7 +120,7 @@ namespace JalveVo.Tests
         [Fact]
         public void MetadataAssistantCleansTheAttachmentsBeforeUpload()
         {
-            var window = Start("", "/invokema5=True");
+            var window = StartSignedIn("", "/invokema5=True");
             string docx = TempFile("memo.docx", "");
             using (var zip = ZipFile.Open(docx, ZipArchiveMode.Update))
             {
