@@ -441,11 +441,6 @@ namespace Microsoft.Office.Interop.Outlook
         [System.Runtime.CompilerServices.IndexerName("At")]
         public Attachment this[int index] => items[index - 1];
 
-        public Attachment Item(int index)
-        {
-            return this[index];
-        }
-
         /// <summary>
         /// Attaches a copy of the file at the given path.
         /// </summary>

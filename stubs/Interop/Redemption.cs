@@ -46,11 +46,8 @@ namespace Redemption
     {
         internal RDOFolder(Store store, string name)
         {
-            Name = name;
             Items = new RDOItems(store, name);
         }
-
-        public string Name { get; }
 
         public RDOItems Items { get; }
     }
@@ -85,7 +82,6 @@ namespace Redemption
 
         public string MessageClass { get; set; }
         public string Subject { get; set; } = "";
-        public string Body { get; set; } = "";
         public string HTMLBody { get; set; } = "";
         public string To { get; set; } = "";
         public string SenderEmailAddress { get; set; } = "";

@@ -129,7 +129,8 @@ namespace JalveVo.Tests
                 var form = Ui.WaitForm("metadataform");
                 Assert.Equal(new[] { "report.docx: contains metadata", "notes.txt: no metadata found" }, Ui.Invoke(() => Ui.Find<ListBox>(form, "filelist").Items.Cast<string>().ToArray()));
                 Ui.Click(form, button);
-                Ui.WaitUntil(() => !form.Visible && Attachments.Count == links && !Application.OpenForms.OfType<fileprogressform>().Any(f => f.Visible), button);
+                Ui.WaitClosed(form);
+                Ui.WaitUntil(() => Attachments.Count == links && !Application.OpenForms.OfType<fileprogressform>().Any(f => f.Visible), button);
             }
 
             lock (server.Events) Assert.Equal(4, server.Events.Count(e => e.StartsWith("upload f")));

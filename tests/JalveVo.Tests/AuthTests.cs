@@ -47,7 +47,7 @@ namespace JalveVo.Tests
                 Assert.Equal(server.Url, Ui.Invoke(() => Ui.Find<TextBox>(form, "serverurlbox").Text));
                 Ui.Type(form, "serverurlbox", server.Url + "/");
                 SignIn(form, "demo@example.com", "demo");
-                Ui.WaitUntil(() => !form.Visible, "login to close");
+                Ui.WaitClosed(form);
 
                 Assert.Equal("demo@example.com", TFSettings.userid);
                 Assert.Equal(server.Url + "/", TFSettings.serverUrl);

@@ -61,6 +61,11 @@ namespace JalveVo.Tests
             }
         }
 
+        /// <summary>
+        /// Waits until the dialog's modal loop has ended too, so the next action cannot land inside it.
+        /// </summary>
+        public static void WaitClosed(Form form) => WaitUntil(() => !form.Visible && !form.Modal, form.Name + " to close");
+
         public static Form[] OpenForms() => Invoke(() => Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToArray());
 
         /// <summary>
@@ -90,8 +95,7 @@ namespace JalveVo.Tests
             Form box = WaitForm("MessageBoxForm", timeoutMs);
             string text = Invoke(() => (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
             Click(box, button);
-            // Not modal any more once Show has returned, so the next action cannot land inside its loop.
-            WaitUntil(() => !box.Visible && !box.Modal, "message box to close");
+            WaitClosed(box);
             return text;
         }
 

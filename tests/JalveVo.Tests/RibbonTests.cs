@@ -54,7 +54,7 @@ namespace JalveVo.Tests
             Ui.Invoke(() => Ui.Find<CheckBox>(options, "ccMe").Checked = true);
             Ui.Invoke(() => Ui.Find<CheckBox>(options, "saveSentItems").Checked = false);
             Ui.Click(options, "save_btn");
-            Ui.WaitUntil(() => !options.Visible, "options to close");
+            Ui.WaitClosed(options);
             Assert.True(TFSettings.ccMe);
             Assert.False(TFSettings.saveSentItems);
 
@@ -63,7 +63,7 @@ namespace JalveVo.Tests
             Assert.True(Ui.Find<CheckBox>(options, "ccMe").Checked);
             Ui.Invoke(() => Ui.Find<CheckBox>(options, "ccMe").Checked = false);
             Ui.Click(options, "cancel_btn");
-            Ui.WaitUntil(() => !options.Visible, "options to close");
+            Ui.WaitClosed(options);
             Assert.True(TFSettings.ccMe);
         }
 

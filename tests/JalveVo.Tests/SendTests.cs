@@ -68,8 +68,9 @@ namespace JalveVo.Tests
             var mail = Compose(window, "carol", "Quarterly");
 
             Ui.Post(() => RibbonButton(window, "splitButton3__btn").PerformClick());
-            Ui.Click(Ui.WaitForm("CorrectEmailForm"), "cancel_btn");
-            Ui.WaitUntil(() => Ui.OpenForms().Length == 1, "the dialog to close");
+            var correct = Ui.WaitForm("CorrectEmailForm");
+            Ui.Click(correct, "cancel_btn");
+            Ui.WaitClosed(correct);
             Assert.Equal("carol", Ui.Invoke(() => mail.To));
 
             Ui.Type(window, "bccBox", "dave@x.example");
