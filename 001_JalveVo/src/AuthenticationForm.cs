@@ -160,17 +160,27 @@ namespace JalveVo
         // We'll manage serverUrl from here too
         public async Task<bool> authenticate(string username, string password, string serverurl)
         {
-            // This runs before the server check, so the URL and protected password are stored even
-            // when the check then fails.
+            // The URL is set for the server check and put back unless the server accepts the
+            // login; the caller stores the protected password only after acceptance.
+            var previousUrl = TFSettings.serverUrl;
             TFSettings.serverUrl = serverurl;
-            Globals.ThisAddIn.ProtectConfiguration(password);
-
-            return await authenticate(username, password);
+            var success = false;
+            try
+            {
+                return success = await authenticate(username, password);
+            }
+            finally
+            {
+                if (!success)
+                {
+                    TFSettings.serverUrl = previousUrl;
+                }
+            }
         }
 
         public async Task<bool> authenticate(string username, string password)
         {
-            var client = HttpClientFactory.Create();
+            using var client = HttpClientFactory.Create();
 
             // Basic credentials are "user:password" in Base64, encoded with the machine's ANSI
             // code page, so non-ASCII characters vary by system.
@@ -181,7 +191,7 @@ namespace JalveVo
             // and counts the exception as a failed login.
             var serverUrl = new Uri(TFSettings.serverUrl);
 
-            var response = await client.GetAsync(new Uri(serverUrl, "/outlook/checkauth/")).ConfigureAwait(continueOnCapturedContext: false);
+            using var response = await client.GetAsync(new Uri(serverUrl, "/outlook/checkauth/")).ConfigureAwait(continueOnCapturedContext: false);
             var resp_data = await response.Content.ReadAsStringAsync();
             // Only 200 counts as success; any other status, including other 2xx codes, returns
             // false.

@@ -26,7 +26,7 @@ namespace JalveVo {
     [ComVisible(true)]
     public partial class Ribbon : IRibbonExtensibility
     {
-        private const string PR_SMTP_ADDRESS = "https://schemas.microsoft.com/mapi/proptag/0x39FE001E";
+        private const string PR_SMTP_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x39FE001E";
 
         IRibbonUI ribbon;
         private bool sending = false;
@@ -414,14 +414,14 @@ namespace JalveVo {
                     Attachments _attachments = mailItem.Attachments;
 
                     // Fail if the subject is missing, or if there is neither a body nor an attachment
-                    if (string.IsNullOrWhiteSpace(_messageBody) && _attachments.Count < 1 || string.IsNullOrWhiteSpace(_channelName))
+                    if (string.IsNullOrWhiteSpace(mailItem.Body) && _attachments.Count < 1 || string.IsNullOrWhiteSpace(_channelName))
                     {
                         var Message = await utils._("Please include a subject and either a message or attachments.");
                         System.Windows.Forms.MessageBox.Show(Message);
                         Message = null;
 
                         // Log error
-                        Globals.ThisAddIn.logger.writelog(string.Format("Failed validation - {0}-Channel name, {1}-Body contents, {2}-Attachment count", !string.IsNullOrWhiteSpace(_channelName),!string.IsNullOrWhiteSpace(_messageBody), _attachments.Count), logger.loglevel.debug);
+                        Globals.ThisAddIn.logger.writelog(string.Format("Failed validation - {0}-Channel name, {1}-Body contents, {2}-Attachment count", !string.IsNullOrWhiteSpace(_channelName),!string.IsNullOrWhiteSpace(mailItem.Body), _attachments.Count), logger.loglevel.debug);
 
                         return;
                     }

@@ -124,10 +124,11 @@ namespace JalveVo
                     Globals.ThisAddIn.logger.writelog($"Calling MA5 CLI: {TFSettings.ma5BinPath} {String.Join(" ", margs)}", logger.loglevel.debug);
                     pro.Start();
 
-                    // Stdout is fully read before stderr and before waiting, so a full stdout pipe
-                    // cannot block the child; heavy stderr output can still stall it.
+                    // Stderr is read alongside stdout before waiting, so neither full pipe can
+                    // block the child.
+                    var errTask = pro.StandardError.ReadToEndAsync();
                     string output = pro.StandardOutput.ReadToEnd();
-                    string err = pro.StandardError.ReadToEnd();
+                    string err = errTask.Result;
 
                     pro.WaitForExit();
 

@@ -107,10 +107,11 @@ namespace pelneTor
                 // view of HKLM. Registry.SetValue creates the key if it does not exist.
                 string reg = string.Format("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\Microsoft\\Office\\Outlook\\Addins\\{0}", TFSettings.appName);
                 
-                // Reads the current counter with 0 as the fallback and writes it back one higher
+                // Reads the current counter with 0 as the fallback (also when the key does not exist
+                // yet, where the lookup gives null) and writes it back one higher
                 // as a DWORD, so each install run bumps it by one; for example, a stored 3 becomes
                 // 4.
-                int settingsResetCounter = (int) Registry.GetValue(reg, "settingsResetCounter", 0);
+                int settingsResetCounter = (int) (Registry.GetValue(reg, "settingsResetCounter", 0) ?? 0);
                 Registry.SetValue(reg, "settingsResetCounter", settingsResetCounter+1);
 
                 // Every setting below is written only when it is non-blank, so a blank value

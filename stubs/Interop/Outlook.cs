@@ -405,7 +405,7 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class PropertyAccessor
     {
-        private const string PR_SMTP_ADDRESS = "https://schemas.microsoft.com/mapi/proptag/0x39FE001E";
+        private const string PR_SMTP_ADDRESS = "http://schemas.microsoft.com/mapi/proptag/0x39FE001E";
         private readonly string smtpAddress;
 
         internal PropertyAccessor(string smtpAddress)

@@ -66,7 +66,7 @@ namespace JalveVo.Tests
         }
 
         [Fact]
-        public void IncompleteFieldsTurnPinkAndAWrongPasswordOrAnUnreachableServerShowsTheError()
+        public void IncompleteFieldsTurnPinkAndAWrongPasswordOrAnUnreachableServerShowsTheErrorAndStoresNothing()
         {
             using (var server = new ServerProcess(Demo))
             {
@@ -86,12 +86,14 @@ namespace JalveVo.Tests
                 Ui.WaitUntil(() => Ui.Find<Label>(form, "auth_error_label").Visible, "the error label");
                 Assert.Equal("", Ui.Invoke(() => Ui.Find<TextBox>(form, "passwordbox").Text));
                 Assert.Equal("demo@example.com", Ui.Invoke(() => Ui.Find<TextBox>(form, "emailbox").Text));
+                Assert.Equal("", Globals.ThisAddIn.getPassword());
 
                 Ui.Type(form, "serverurlbox", "http://127.0.0.1:9");
                 SignIn(form, "demo@example.com", "demo");
                 Ui.WaitUntil(() => Ui.Find<Label>(form, "auth_error_label").Visible, "the error label");
                 Assert.True(Ui.Invoke(() => Ui.Find<Button>(form, "login_btn").Enabled));
                 Assert.Equal("", TFSettings.userid);
+                Assert.Equal(server.Url, TFSettings.serverUrl);
                 Assert.Single(Regex.Matches(Events(server), "login failed"));
             }
         }
