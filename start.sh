@@ -13,6 +13,6 @@ trap 'kill $server; rm -f "$out"' EXIT
 until grep -q listening "$out"; do sleep 0.2; done
 url=$(head -n 1 "$out" | grep -o 'http://[^ ]*[0-9]')
 tail -f "$out" &
-mono stubs/Setup/bin/Debug/net48/Setup.exe 002_pelneTor/src/bin/Debug/net48/pelneTor.dll "/serverurl=$url" \
+mono stubs/Setup/bin/Debug/net48/Setup.exe pelneTor/bin/Debug/net48/pelneTor.dll "/serverurl=$url" \
     "/ma5binpath=$PWD/stubs/MetadataAssistant/bin/Debug/net48/MetadataAssistant.exe" "$@"
 mono stubs/Outlook/bin/Debug/net48/Outlook.exe
