@@ -73,7 +73,7 @@ namespace JalveVo {
                 case "btnLogout2":
                     // Login and logout buttons are hidden whenever either single sign-on mode is
                     // on, since those modes use no saved password.
-                    return (!TFSettings.useAadAuthentication) && (!TFSettings.useSamlAuthentication) && (true);
+                    return !TFSettings.useAadAuthentication && !TFSettings.useSamlAuthentication;
             }
             return true;
         }
@@ -140,8 +140,7 @@ namespace JalveVo {
 
         public string btnoptions_getLabel(IRibbonControl sender)
         {
-            var label = utils._("Options").Result;
-            return label;
+            return utils._("Options").Result;
         }
 
         public string splitButton1_getLabel(IRibbonControl sender)
@@ -245,7 +244,7 @@ namespace JalveVo {
 
                     // The inline-response button reads the mail from the explorer's reading pane.
                     // The other button reads it from the open compose window.
-                    bool inline = (sender.Id == "splitButton3__btn") ? true : false;
+                    bool inline = sender.Id == "splitButton3__btn";
 
                     // Get the mail item
                     MailItem mailItem;
@@ -584,7 +583,7 @@ namespace JalveVo {
                         string f;
                         try
                         {
-                            f = (await UploadRemote(mapi_item, host, boundary, _fileprogressform, rfn));
+                            f = await UploadRemote(mapi_item, host, boundary, _fileprogressform, rfn);
                         }
                         catch (Exception e)
                         {
@@ -625,14 +624,7 @@ namespace JalveVo {
 
                     if (failures.Count > 0)
                     {
-                        var a1 = await utils._("Files");
-                        var a2 = String.Join(", ", failures);
-                        var a3 = await utils._("could not be uploaded, please try again.");
-
-                        System.Windows.Forms.MessageBox.Show(a1 + " " + a2 + " " + a3);
-                        a1 = null;
-                        a2 = null;
-                        a3 = null;
+                        System.Windows.Forms.MessageBox.Show(await utils._("Files") + " " + String.Join(", ", failures) + " " + await utils._("could not be uploaded, please try again."));
                     }
 
                     // Reset the form and close it
@@ -745,15 +737,7 @@ namespace JalveVo {
             catch (IOException ioe)
             {
                 // Missing or Deny permission to access file
-                var a1 = fn;
-                var a2 = await utils._("could not be uploaded because the file is locked. If");
-                var a3 = fn;
-                var a4 = await utils._("is open in another application please close it and try again.");
-                System.Windows.Forms.MessageBox.Show(a1 + " " + a2 + " " + a3 + " " + a4);
-                a1 = null;
-                a2 = null;
-                a3 = null;
-                a4 = null;
+                System.Windows.Forms.MessageBox.Show(fn + " " + await utils._("could not be uploaded because the file is locked. If") + " " + fn + " " + await utils._("is open in another application please close it and try again."));
 
                 Globals.ThisAddIn.logger.writelog(string.Format("Cannot open an attachment {0} for read: {1}", fn, ioe.ToString()), logger.loglevel.error);
 
@@ -797,10 +781,8 @@ namespace JalveVo {
                     // getUploadUrl returns null on a non-success status. In that case the
                     // directUpload check throws, and the outer catch turns the failure into an
                     // empty result.
-                    var csrfx = await getUploadUrl(host, client, "", fn, fs.Length.ToString(), session_id, "", "");
+                    GetUploadUrlResponse fileobj = await getUploadUrl(host, client, "", fn, fs.Length.ToString(), session_id, "", "");
                     string response;
-                    GetUploadUrlResponse fileobj;
-                    fileobj = csrfx;
 
                     // The server decides the path. A direct upload goes through a single multipart
                     // POST in Upload; otherwise the bytes go by PUT to the URLs the server
@@ -859,17 +841,17 @@ namespace JalveVo {
                         // positive chunk_size smaller than the file. A chunk_size of zero or less
                         // means a single PUT of the whole file. The cast to int caps this path at
                         // int.MaxValue bytes, about 2 GB.
-                        int filesize_left = (int)fs.Length;
-                        if (fileobj.chunk_size > 0 && fileobj.chunk_size < filesize_left) filesize_left = fileobj.chunk_size;
+                        int buffer_size = (int)fs.Length;
+                        if (fileobj.chunk_size > 0 && fileobj.chunk_size < buffer_size) buffer_size = fileobj.chunk_size;
 
-                        byte[] buf = new byte[filesize_left];
+                        byte[] buf = new byte[buffer_size];
 
                         int bytesRead = 0;
                         // Each pass reads at most one chunk into the same buffer; the loop ends
                         // only when Read returns 0 at end of file, so a file of exactly N chunks
                         // makes N passes. Example: a 25 MB file with a 10 MB chunk_size gives
                         // parts of 10, 10 and 5 MB, numbered 1, 2 and 3.
-                        while ((bytesRead = fs.Read(buf, 0, filesize_left)) != 0)
+                        while ((bytesRead = fs.Read(buf, 0, buffer_size)) != 0)
                         {
                             // For a multipart upload the server hands out a fresh URL for every
                             // part, so the URL is requested again with the key, upload id and the
@@ -934,7 +916,6 @@ namespace JalveVo {
                         _fileprogressform.reset();
                         fileobj = null;
                         session_id = null;
-                        csrfx = null;
                         buf = null;
                         response = null;
                     } // if directUpload

@@ -38,7 +38,7 @@ namespace pelneTor
                 if (!string.IsNullOrEmpty(myParameters["client"]) && clients.ContainsKey(myParameters["client"]))
                 {
                     
-                    Client client = (Client)clients[myParameters["client"]];
+                    Client client = clients[myParameters["client"]];
                     // Preset booleans become "True"/"False" strings, the same form the parameter
                     // branch uses. LanguageCode is set to null here, so a preset install never
                     // writes LanguageCode.
